@@ -1,0 +1,4 @@
+namespace UVOutliner.Lib
+{
+    public delegate void NotifyDelegate();
+}
