@@ -196,8 +196,9 @@ namespace UVOutliner.Lib
             {
                 throw new InvalidOperationException("Invalid usage of " + base.GetType().Name + " Resume called, but state is " + this.__State);
             }
-            this.__PauseSemaphore.Release();
+            // Running is set before the release, so a worker that ends at once leaves Finished.
             this.__State = ManageableThreadJobState.Running;
+            this.__PauseSemaphore.Release();
             this.OnResume(this);
         }
 
