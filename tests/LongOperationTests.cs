@@ -12,18 +12,18 @@ namespace OutlinerTests
         /// </summary>
         private class RecordingWindow : ILongOpWindow
         {
-            public int Attached;
-            public int Stopped;
+            public int AttachCalls;
+            public int StoppedCalls;
             public List<string> Descriptions = new List<string>();
 
             public void Attach(LongOperation LongOp)
             {
-                this.Attached++;
+                this.AttachCalls++;
             }
 
-            void ILongOpWindow.Stopped(LongOperation LongOp)
+            public void Stopped(LongOperation LongOp)
             {
-                this.Stopped++;
+                this.StoppedCalls++;
             }
 
             public void UpdateProgress(LongOperation LongOp, int NewProgress)
@@ -63,10 +63,10 @@ namespace OutlinerTests
 
             LongResult result = (LongResult) operation.WaitCompletion();
             Assert.Equal(6, result.Result);
-            Assert.Equal(1, window.Attached);
+            Assert.Equal(1, window.AttachCalls);
             Assert.Equal(new[] { "item 1", "item 2", "item 3" }, window.Descriptions);
             Assert.True(operation.Finished);
-            Assert.Equal(1, window.Stopped);
+            Assert.Equal(1, window.StoppedCalls);
         }
 
         [Fact]
