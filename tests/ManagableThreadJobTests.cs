@@ -73,14 +73,14 @@ namespace OutlinerTests
                 calls.Add("proc");
             });
             job.OnStart += j => calls.Add("start");
-            job.OnFinish += j => calls.Add("finish");
+            job.OnFinish += j => calls.Add("finish " + j.State);
 
             job.Run(context);
 
             Assert.True(job.WaitCompletion(Timeout, false));
             Assert.Same(context, seenContext);
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, jobThread);
-            Assert.Equal(new[] { "start", "proc", "finish" }, calls);
+            Assert.Equal(new[] { "start", "proc", "finish Finished" }, calls);
             Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Normal, job.CompleteonStatus);
             Assert.Throws<InvalidOperationException>(() => job.Run(null));
         }
@@ -126,7 +126,7 @@ namespace OutlinerTests
             Assert.True(job.WaitCompletion(Timeout, false));
             Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Stopped, job.CompleteonStatus);
             Assert.Equal(1, stopQueries);
-            Assert.True(SpinWait.SpinUntil(() => job.State == ManageableThreadJobState.Finished, Timeout));
+            Assert.Equal(ManageableThreadJobState.Finished, job.State);
             job.Stop();
             Assert.Equal(1, stopQueries);
             Assert.Throws<InvalidOperationException>(() => new PlainJob().Stop());
@@ -190,6 +190,8 @@ namespace OutlinerTests
             TestJob afterDispose = new TestJob((j, c) => worker = Thread.CurrentThread.ManagedThreadId);
             List<int> onControlThreads = new List<int>();
             List<int> afterDisposeThreads = new List<int>();
+            Control replaced = new Control();
+            onControl.SyncronizationControl = replaced;
             foreach (TestJob job in new[] { onControl, afterDispose })
             {
                 List<int> threads = job == onControl ? onControlThreads : afterDisposeThreads;
@@ -200,6 +202,7 @@ namespace OutlinerTests
                 job.OnFinish += j => threads.Add(Thread.CurrentThread.ManagedThreadId);
             }
 
+            replaced.Dispose();
             onControl.Run(null);
             Assert.True(onControl.WaitCompletion(Timeout, false));
             form.Invoke(new MethodInvoker(form.Close));

@@ -77,6 +77,10 @@ namespace UVOutliner.Lib
             {
                 this.__SyncControlSemaphore.WaitOne();
                 this.__WPFSyncronizationDispatcher = null;
+                if (this.__SyncronizationControl != null)
+                {
+                    this.__SyncronizationControl.Disposed -= new EventHandler(this.__SyncronizationControl_Disposed);
+                }
                 this.__SyncronizationControl = value;
                 this.__SyncronizationControl.Disposed += new EventHandler(this.__SyncronizationControl_Disposed);
                 this.__SyncControlSemaphore.Release();
@@ -340,8 +344,8 @@ namespace UVOutliner.Lib
 
         /// <summary>
         /// Running is set and Start released before OnStart runs. An Incomplete status becomes
-        /// Normal, while Stopped and UnhandledException are kept. FinishEvent is set even if
-        /// OnFinish throws.
+        /// Normal, while Stopped and UnhandledException are kept. Finished is set before OnFinish
+        /// runs, and FinishEvent is set even if OnFinish throws.
         /// </summary>
         private void __ThreadProc(object Context)
         {
@@ -364,6 +368,7 @@ namespace UVOutliner.Lib
                 {
                     this.__CompleteonStatus = JobCompleteonStatus.Normal;
                 }
+                this.__State = ManageableThreadJobState.Finished;
                 try
                 {
                     this.SyncronizedCall(this.OnFinish, new object[] { this });
@@ -371,13 +376,10 @@ namespace UVOutliner.Lib
                 }
                 catch (Exception exception2)
                 {
-                    this.DoUnhandledException(exception2);
                     this.__FinishEvent.Set();
+                    this.DoUnhandledException(exception2);
                     throw exception2;
                 }
-                // Finished is set only after FinishEvent, so a released waiter can still briefly
-                // read Running.
-                this.__State = ManageableThreadJobState.Finished;
             }
         }
 
