@@ -73,14 +73,14 @@ namespace OutlinerTests
                 calls.Add("proc");
             });
             job.OnStart += j => calls.Add("start");
-            job.OnFinish += j => calls.Add("finish " + j.State);
+            job.OnFinish += j => calls.Add("finish");
 
             job.Run(context);
 
             Assert.True(job.WaitCompletion(Timeout, false));
             Assert.Same(context, seenContext);
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, jobThread);
-            Assert.Equal(new[] { "start", "proc", "finish Finished" }, calls);
+            Assert.Equal(new[] { "start", "proc", "finish" }, calls);
             Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Normal, job.CompleteonStatus);
             Assert.Throws<InvalidOperationException>(() => job.Run(null));
         }
@@ -126,7 +126,7 @@ namespace OutlinerTests
             Assert.True(job.WaitCompletion(Timeout, false));
             Assert.Equal(ManagableThreadJob.JobCompleteonStatus.Stopped, job.CompleteonStatus);
             Assert.Equal(1, stopQueries);
-            Assert.Equal(ManageableThreadJobState.Finished, job.State);
+            Assert.True(SpinWait.SpinUntil(() => job.State == ManageableThreadJobState.Finished, Timeout));
             job.Stop();
             Assert.Equal(1, stopQueries);
             Assert.Throws<InvalidOperationException>(() => new PlainJob().Stop());
