@@ -287,7 +287,6 @@ namespace UVOutliner.Lib
         /// </summary>
         protected object SyncronizedCall(Delegate D, params object[] args)
         {
-            object d;
             this.__SyncControlSemaphore.WaitOne();
             try
             {
@@ -307,10 +306,9 @@ namespace UVOutliner.Lib
                     {
                         return this.__WPFSyncronizationDispatcher.Invoke(DispatcherPriority.Normal, D);
                     }
-                    object[] objArray = new object[args.Length - 1];
-                    d = args[0];
-                    Array.Copy(args, 1, objArray, 0, args.Length - 1);
-                    return this.__WPFSyncronizationDispatcher.Invoke(DispatcherPriority.Normal, D, d, objArray);
+                    object[] restArgs = new object[args.Length - 1];
+                    Array.Copy(args, 1, restArgs, 0, args.Length - 1);
+                    return this.__WPFSyncronizationDispatcher.Invoke(DispatcherPriority.Normal, D, args[0], restArgs);
                 }
                 return D.DynamicInvoke(args);
             }
