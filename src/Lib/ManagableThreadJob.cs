@@ -172,7 +172,7 @@ namespace UVOutliner.Lib
                 throw new InvalidOperationException("Invalid usage of " + base.GetType().Name + " Start called, but state is " + this.__State);
             }
             this.__TargetThread.Start(Context);
-            this.startedEvent.WaitOne(0x7d0, false);
+            this.startedEvent.WaitOne(2000, false);
         }
 
         /// <summary>
