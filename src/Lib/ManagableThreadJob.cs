@@ -169,7 +169,7 @@ namespace UVOutliner.Lib
         {
             if (this.__State != ManageableThreadJobState.Initializing)
             {
-                throw new InvalidOperationException("Invalid usage of " + base.GetType().Name + " Start called, but state is " + this.__State);
+                throw new InvalidOperationException("Invalid usage of " + this.GetType().Name + " Start called, but state is " + this.__State);
             }
             this.__TargetThread.Start(Context);
             this.startedEvent.WaitOne(2000, false);
@@ -181,13 +181,13 @@ namespace UVOutliner.Lib
         /// </summary>
         public void Pause()
         {
-            if (base.GetType().GetCustomAttributes(typeof(ManageableJobPausableAttribute), true).Length == 0)
+            if (this.GetType().GetCustomAttributes(typeof(ManageableJobPausableAttribute), true).Length == 0)
             {
-                throw new InvalidOperationException("Job class " + base.GetType().Name + " is not pausable");
+                throw new InvalidOperationException("Job class " + this.GetType().Name + " is not pausable");
             }
             if (this.__State != ManageableThreadJobState.Running)
             {
-                throw new InvalidOperationException("Invalid usage of " + base.GetType().Name + " Pause called, but state is " + this.__State);
+                throw new InvalidOperationException("Invalid usage of " + this.GetType().Name + " Pause called, but state is " + this.__State);
             }
             this.__PauseSemaphore.WaitOne();
             this.__State = ManageableThreadJobState.Paused;
@@ -198,7 +198,7 @@ namespace UVOutliner.Lib
         {
             if (this.__State != ManageableThreadJobState.Paused)
             {
-                throw new InvalidOperationException("Invalid usage of " + base.GetType().Name + " Resume called, but state is " + this.__State);
+                throw new InvalidOperationException("Invalid usage of " + this.GetType().Name + " Resume called, but state is " + this.__State);
             }
             // Running is set before the release, so a worker that ends at once leaves Finished.
             this.__State = ManageableThreadJobState.Running;
@@ -212,15 +212,15 @@ namespace UVOutliner.Lib
         /// </summary>
         public virtual void Stop()
         {
-            if (base.GetType().GetCustomAttributes(typeof(ManageableJobStopableAttribute), true).Length == 0)
+            if (this.GetType().GetCustomAttributes(typeof(ManageableJobStopableAttribute), true).Length == 0)
             {
-                throw new InvalidOperationException("Job class " + base.GetType().Name + " is not stopable");
+                throw new InvalidOperationException("Job class " + this.GetType().Name + " is not stopable");
             }
             if (this.__State != ManageableThreadJobState.Finished)
             {
                 if ((this.__State != ManageableThreadJobState.Running) && (this.__State != ManageableThreadJobState.Paused))
                 {
-                    throw new InvalidOperationException("Invalid usage of " + base.GetType().Name + " Stop called, but state is " + this.__State);
+                    throw new InvalidOperationException("Invalid usage of " + this.GetType().Name + " Stop called, but state is " + this.__State);
                 }
                 // The flag is set before Resume so the resumed worker sees it immediately.
                 this.__StopEvent.Set();

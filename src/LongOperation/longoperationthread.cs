@@ -53,7 +53,7 @@ namespace UVOutliner.LongOperation
         public void UpdateDescription(string newDescr)
         {
             UpdateDescriptionDelegate D = new UpdateDescriptionDelegate(this.Sync_UpdateDesc);
-            base.SyncronizedCall(D, new object[] { newDescr });
+            this.SyncronizedCall(D, new object[] { newDescr });
             this.lastDescription = newDescr;
         }
 
@@ -93,7 +93,7 @@ namespace UVOutliner.LongOperation
             set
             {
                 MethodInvoker method = () => this.longOpWindow.UpdateProgress(this.longOp, value);
-                base.WPFSyncronizationDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, method);
+                this.WPFSyncronizationDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, method);
             }
         }
 
