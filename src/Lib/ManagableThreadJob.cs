@@ -372,11 +372,11 @@ namespace UVOutliner.Lib
                     this.SyncronizedCall(this.OnFinish, new object[] { this });
                     this.__FinishEvent.Set();
                 }
-                catch (Exception exception2)
+                catch (Exception finishException)
                 {
                     this.__FinishEvent.Set();
-                    this.DoUnhandledException(exception2);
-                    throw exception2;
+                    this.DoUnhandledException(finishException);
+                    throw finishException;
                 }
             }
         }
