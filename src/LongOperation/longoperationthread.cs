@@ -52,8 +52,7 @@ namespace UVOutliner.LongOperation
         /// </summary>
         public void UpdateDescription(string newDescr)
         {
-            UpdateDescriptionDelegate D = new UpdateDescriptionDelegate(this.Sync_UpdateDesc);
-            this.SyncronizedCall(D, new object[] { newDescr });
+            this.SyncronizedCall(new UpdateDescriptionDelegate(this.Sync_UpdateDesc), new object[] { newDescr });
             this.lastDescription = newDescr;
         }
 
