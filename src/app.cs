@@ -5,7 +5,7 @@ namespace UVOutliner
     using System.Windows.Threading;
 
     /// <summary>
-    /// The program's WPF application. The first commit has no main window, so it has no
+    /// The program's WPF application. This library has no main window, so it has no
     /// StartupUri and no Main.
     /// </summary>
     public class app : Application
